@@ -177,7 +177,7 @@ public class Player : MonoBehaviour
     {
         // Only reached when time was frozen in Start; the first press resumes time and starts the
         // countdown.
-        if (!autoSpin && !autoWater && Time.timeScale == 0 && Input.GetMouseButton(0))
+        if (!autoSpin && Time.timeScale == 0 && Input.GetMouseButton(0))
         {
             Time.timeScale = 1;
 
@@ -637,9 +637,9 @@ public class Player : MonoBehaviour
     {
         Quaternion outAngle3 = this.getInAngle();
 
-        // Entering with a z angle between deathRangeMin and deathRangeMax, 90 to 220 by default,
-        // is fatal whatever the exit angle.
-        if (transform.localEulerAngles.z >= this.deathRangeMin && transform.localEulerAngles.z <= this.deathRangeMax)
+        // An entry after the game has ended, or with a z angle between deathRangeMin and
+        // deathRangeMax, 90 to 220 by default, is fatal whatever the exit angle.
+        if (gameEnded || transform.localEulerAngles.z >= this.deathRangeMin && transform.localEulerAngles.z <= this.deathRangeMax)
         {
             this.die();
 

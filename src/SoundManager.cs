@@ -62,6 +62,7 @@ public class SoundMananger : MonoBehaviour
         sound.pitch = pitch;
 
         sound.source.pitch = pitch;
+        sound.source.loop = false;
         sound.source.Play();
     }
 

@@ -110,6 +110,11 @@ public class JobTests : Play
         float before = body.rotation;
         Frames(10, held: true);
         Assert.Equal(before + 10 * player.normalRotationSpeed, body.rotation, 3);
+
+        Load(1, manual: true);
+        player.autoWater = true;
+        Frames(1, held: true);
+        Assert.Equal("3", Text("countDown"));
     }
 
     [Fact]
