@@ -102,10 +102,10 @@ public class Player : MonoBehaviour
     public float multipleSpinsDecreaseRatio = 0.1f;
 
 
-    private bool outOutWater;
+    private bool outOfWater;
     [HideInInspector]
     public float outAngle;
-    private Quaternion outAngle2;
+    private Quaternion outRotation;
     private int lastSpins;
     private bool playedHighscoreSound;
     private bool madeNewHighscore;
@@ -229,15 +229,15 @@ public class Player : MonoBehaviour
         GameObject fixWing = transform.GetChild(1).gameObject;
         GameObject movingWing = transform.GetChild(2).gameObject;
 
-        fixWing.GetComponent<TrailRenderer>().emitting = outOutWater;
-        movingWing.GetComponent<TrailRenderer>().emitting = !outOutWater;
+        fixWing.GetComponent<TrailRenderer>().emitting = outOfWater;
+        movingWing.GetComponent<TrailRenderer>().emitting = !outOfWater;
 
         if (transform.position.y > waterHeigth)
         {
             this.rb.gravityScale = this.airGravity;
             this.rb.drag = 0;
 
-            if (!outOutWater)
+            if (!outOfWater)
             {
                 // The first leap has no real exit angle, so 80 stands in for it, matching the
                 // upward pose set by RotateJetUp.
@@ -252,7 +252,7 @@ public class Player : MonoBehaviour
 
                 firstDive = false;
 
-                outAngle2 = this.transform.localRotation;
+                outRotation = this.transform.localRotation;
 
 
                 lastRotation = rb.rotation;
@@ -273,12 +273,12 @@ public class Player : MonoBehaviour
                 lastSpins = numSpins;
             }
 
-            outOutWater = true;
+            outOfWater = true;
         }
         else
         {
             // True only on the first frame back in water after being airborne.
-            if(outOutWater) // just entered
+            if(outOfWater) // just entered
             {
                 autoSpinRightAngle = false;
 
@@ -317,7 +317,7 @@ public class Player : MonoBehaviour
                 lastJumpMaxHeigth = 0;
             }
 
-            outOutWater = false;
+            outOfWater = false;
 
 
             this.rb.gravityScale = 0;
@@ -336,7 +336,7 @@ public class Player : MonoBehaviour
 
         if (autoWater)
         {
-            if (outOutWater)
+            if (outOfWater)
             {
                 if (autoSpin) /// Auto dive, the player holds the mouse after the water spin starts
                 {
@@ -600,7 +600,7 @@ public class Player : MonoBehaviour
         angleText.text = "" + transform.localEulerAngles.z.ToString("F");
         // Mirroring the stored exit rotation gives the matching entry angle, shown in the debug
         // text.
-        Quaternion outAngle3 = new Quaternion(outAngle2.x, -outAngle2.y, -outAngle2.z, outAngle2.w);
+        Quaternion matchingInAngle = new Quaternion(outRotation.x, -outRotation.y, -outRotation.z, outRotation.w);
 
 
         if (transform.position.y > maxHeigth)
@@ -627,7 +627,7 @@ public class Player : MonoBehaviour
 
         this.debugData.GetComponent<Text>().text =
             "Speed: " + this.speed +
-            "\nIn Angle: " + outAngle3.eulerAngles.z.ToString("F") +
+            "\nIn Angle: " + matchingInAngle.eulerAngles.z.ToString("F") +
             "\nAcc Bonus: " + acc +
             "\nCur Height: " + this.transform.position.y.ToString("F") +
             "\nMax Height: " + maxHeigth.ToString("F");
@@ -635,7 +635,7 @@ public class Player : MonoBehaviour
 
     private bool checkAngle()
     {
-        Quaternion outAngle3 = this.getInAngle();
+        Quaternion inAngle = this.getInAngle();
 
         // An entry after the game has ended, or with a z angle between deathRangeMin and
         // deathRangeMax, 90 to 220 by default, is fatal whatever the exit angle.
@@ -646,7 +646,7 @@ public class Player : MonoBehaviour
             return true;
         }
 
-        float diff = Mathf.Abs(outAngle3.eulerAngles.z - outAngle);
+        float diff = Mathf.Abs(inAngle.eulerAngles.z - outAngle);
 
         if (diff <= this.perfectAngleDiference)
         {
