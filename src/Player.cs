@@ -169,8 +169,7 @@ public class Player : MonoBehaviour
 
         // Child index 3 is taken as the detachable character; it must stay in that place in the
         // hierarchy.
-        Transform t = this.transform.GetChild(3);
-        this.character = t.gameObject;
+        this.character = this.transform.GetChild(3).gameObject;
     }
 
     void Update()
@@ -284,11 +283,9 @@ public class Player : MonoBehaviour
 
                 if (gameStarted)
                 {
-                    bool gameEnded = this.checkAngle();
-
                     // Returns straight away on a fatal entry, so no spin bonus or splash is
                     // applied.
-                    if (gameEnded) return;
+                    if (this.checkAngle()) return;
 
 
                     this.checkRotation();
@@ -741,12 +738,11 @@ public class Player : MonoBehaviour
     /// </summary>
     public Quaternion getInAngle()
     {
-        Quaternion newQuat = new Quaternion(
+        return new Quaternion(
             transform.localRotation.x,
             -transform.localRotation.y,
             -transform.localRotation.z,
             transform.localRotation.w);
-        return newQuat;
     }
 
     private void OnCollisionEnter2D(Collision2D col)

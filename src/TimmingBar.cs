@@ -106,8 +106,7 @@ public class TimmingBar : MonoBehaviour {
 	}
 
 	public float getTotalTime(){
-		var speed = Mathf.Max (firstFloorExplosionTime - (0 * speedIncrementRatio), minSpeedLimit);
-		return speed;
+		return Mathf.Max (firstFloorExplosionTime - (0 * speedIncrementRatio), minSpeedLimit);
 	}
 
 	public void stopTween()
